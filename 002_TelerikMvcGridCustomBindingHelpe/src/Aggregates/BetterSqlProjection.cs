@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using NHibernate;
+using NHibernate.Criterion;
+using NHibernate.Engine;
+using NHibernate.SqlCommand;
+using NHibernate.SqlTypes;
+using NHibernate.Type;
+using System;
+
+namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
+{
+  /// <summary>
+  /// A raw SQL projection in which each {Property} placeholder is replaced by its mapped column.
+  /// Unless ignoreCast is set, each column and the whole expression are cast to the database type
+  /// of the first entry in types.
+  /// </summary>
+  [Serializable]
+  public sealed class BetterSqlProjection : IProjection
+  {
+    private readonly string _sql;
+    private readonly string _groupBy;
+    private readonly IType[] _types;
+    private readonly string[] _aliases;
+    private readonly string[] _columnAliases;
+    private readonly bool _grouped;
+    private readonly bool _ignoreCast;
+
+    public BetterSqlProjection(string sql, string groupBy, string[] columnAliases, IType[] types, bool ignoreCast)
+		{
+			_sql = sql;
+			_types = types;
+      _ignoreCast = ignoreCast;
+			_aliases = columnAliases;
+			_columnAliases = columnAliases;
+      // A null groupBy means the projection takes no part in GROUP BY.
+      _grouped = (groupBy != null);
+      _groupBy = groupBy;
+		}
+    
+    public SqlString ToSqlString(ICriteria criteria, int position, ICriteriaQuery criteriaQuery, IDictionary<string, IFilter> enabledFilters)
+    {
+      return PrivateToSqlString(_sql, criteria, position, criteriaQuery);
+    }
+
+    public SqlString ToGroupSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery, IDictionary<string,IFilter> enabledFilters)
+    {
+      // The group clause always uses position 0, because GetColumnAliases ignores the position.
+      return PrivateToSqlString(_groupBy, criteria, 0, criteriaQuery);
+    }
+
+    private SqlString PrivateToSqlString(string sql, ICriteria criteria, int position, ICriteriaQuery criteriaQuery)
+    {
+      var factory = criteriaQuery.Factory;
+      var type = GetTypes(criteria, criteriaQuery)[0];
+      var sqlType = type.SqlTypes(factory);
+      // The cast type comes from the first IType only, so types must hold at least one entry.
+      var castType = factory.Dialect.GetCastTypeName(sqlType[0]);
+      
+      // Placeholders are always taken from _sql, also when the group clause is being built.
+      // Example: "{Price}*{Qty}" yields the matches Price and Qty.
+      MatchCollection matches = Regex.Matches(_sql, @"\{(.*?)\}");
+
+      foreach (Match match in matches)
+      {
+        var property = match.Groups[1].Value;
+        var column = criteriaQuery.GetColumn(criteria, property);
+        var cast = _ignoreCast ? column : string.Format("cast({0} as {1})", column, castType);
+
+        // Replace also substitutes repeated occurrences of the same placeholder.
+        sql = sql.Replace(match.Value, cast);        
+      }
+
+      // The alias comes from the first column alias, so columnAliases must hold at least one
+      // entry.
+      sql = _ignoreCast 
+        ? string.Format("({0}) as {1}", sql, GetColumnAliases(position)[0]) 
+        : string.Format("cast({0} as {1}) as {2}", sql, castType, GetColumnAliases(position)[0]);
+
+      return SqlString.Parse(sql);
+    }
+
+    public override string ToString()
+    {
+      return _sql;
+    }
+
+    public IType[] GetTypes(ICriteria crit, ICriteriaQuery criteriaQuery)
+    {
+      return _types;
+    }
+
+    public string[] Aliases { get { return _aliases; } }
+
+    public string[] GetColumnAliases(int loc)
+    {
+      return _columnAliases;
+    }
+
+    public bool IsGrouped { get { return _grouped; } }
+
+    public bool IsAggregate { get { return false; } }
+
+    public TypedValue[] GetTypedValues(ICriteria criteria, ICriteriaQuery criteriaQuery)
+    {
+      return new TypedValue[] { };
+    }
+
+    public IType[] GetTypes(String alias, ICriteria crit, ICriteriaQuery criteriaQuery)
+    {
+      return null;
+    }
+
+    public string[] GetColumnAliases(String alias, int loc)
+    {
+      return null;
+    }
+  }
+}
