@@ -12,6 +12,7 @@ using TelerikMvcGridCustomBindingHelper.NHibernate.Util;
 using TelerikMvcGridCustomBindingHelper.Projections;
 using TelerikMvcGridCustomBindingHelper.Util;
 using IQueryOver = NHibernate.IQueryOver;
+using Expression = System.Linq.Expressions.Expression;
 
 namespace TelerikMvcGridCustomBindingHelper.NHibernate
 {

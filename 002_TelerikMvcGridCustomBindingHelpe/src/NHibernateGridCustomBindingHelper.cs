@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using NHibernate;
 using NHibernate.Criterion;
@@ -577,7 +577,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                 queryOver.CreateCriteria(neededProperty);
             }
 
-            var newProjection = new BetterSqlProjection(sqlEquivalentAsString, "betterSqlProjectionResult", null, isGrouped: true);
+            var newProjection = new BetterSqlProjection(sqlEquivalentAsString, "betterSqlProjectionResult", null, group: true);
 
             ApplySorting(queryOver.RootCriteria, sortDescriptor, newProjection);
         }

@@ -5,6 +5,8 @@ using NHibernate.Transform;
 
 namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
 {
+  using Projections = global::NHibernate.Criterion.Projections;
+
   /// <summary>
   /// Builds deferred aggregate queries over the filters of an existing query, so every total can be
   /// sent to the database in one batch with the page query.

@@ -37,13 +37,21 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
       _grouped = (groupBy != null);
       _groupBy = groupBy;
 		}
+
+    /// <summary>
+    /// One column named alias; a null type means no cast. A grouped projection groups by its own SQL.
+    /// </summary>
+    public BetterSqlProjection(string sqlString, string alias, IType type, bool group = false)
+      : this(sqlString, group ? sqlString : null, new[] { alias }, type == null ? null : new[] { type }, type == null)
+    {
+    }
     
-    public SqlString ToSqlString(ICriteria criteria, int position, ICriteriaQuery criteriaQuery, IDictionary<string, IFilter> enabledFilters)
+    public SqlString ToSqlString(ICriteria criteria, int position, ICriteriaQuery criteriaQuery)
     {
       return PrivateToSqlString(_sql, criteria, position, criteriaQuery);
     }
 
-    public SqlString ToGroupSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery, IDictionary<string,IFilter> enabledFilters)
+    public SqlString ToGroupSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery)
     {
       // The group clause always uses position 0, because GetColumnAliases ignores the position.
       return PrivateToSqlString(_groupBy, criteria, 0, criteriaQuery);
@@ -52,10 +60,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
     private SqlString PrivateToSqlString(string sql, ICriteria criteria, int position, ICriteriaQuery criteriaQuery)
     {
       var factory = criteriaQuery.Factory;
-      var type = GetTypes(criteria, criteriaQuery)[0];
-      var sqlType = type.SqlTypes(factory);
-      // The cast type comes from the first IType only, so types must hold at least one entry.
-      var castType = factory.Dialect.GetCastTypeName(sqlType[0]);
+      // The cast type comes from the first IType only, so types must hold at least one entry when casting.
+      var castType = _ignoreCast ? null : factory.Dialect.GetCastTypeName(GetTypes(criteria, criteriaQuery)[0].SqlTypes(factory)[0]);
       
       // Placeholders are always taken from _sql, also when the group clause is being built.
       // Example: "{Price}*{Qty}" yields the matches Price and Qty.
@@ -74,8 +80,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
       // The alias comes from the first column alias, so columnAliases must hold at least one
       // entry.
       sql = _ignoreCast 
-        ? string.Format("({0}) as {1}", sql, GetColumnAliases(position)[0]) 
-        : string.Format("cast({0} as {1}) as {2}", sql, castType, GetColumnAliases(position)[0]);
+        ? string.Format("({0}) as {1}", sql, GetColumnAliases(position, criteria, criteriaQuery)[0]) 
+        : string.Format("cast({0} as {1}) as {2}", sql, castType, GetColumnAliases(position, criteria, criteriaQuery)[0]);
 
       return SqlString.Parse(sql);
     }
@@ -92,7 +98,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
 
     public string[] Aliases { get { return _aliases; } }
 
-    public string[] GetColumnAliases(int loc)
+    public string[] GetColumnAliases(int loc, ICriteria criteria, ICriteriaQuery criteriaQuery)
     {
       return _columnAliases;
     }
@@ -111,7 +117,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
       return null;
     }
 
-    public string[] GetColumnAliases(String alias, int loc)
+    public string[] GetColumnAliases(String alias, int loc, ICriteria criteria, ICriteriaQuery criteriaQuery)
     {
       return null;
     }

@@ -9,7 +9,6 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
     using TelerikMvcGridCustomBindingHelper.DynamicQuery;
     using TelerikMvcGridCustomBindingHelper.Mapper;
     using TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates;
-    using TelerikMvcGridCustomBindingHelper.NHibernate.Extensions;
     using TelerikMvcGridCustomBindingHelper.Util;
 
     /// <summary>

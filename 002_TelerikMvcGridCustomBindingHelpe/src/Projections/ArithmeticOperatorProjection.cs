@@ -25,7 +25,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
         /// <summary>
         /// Property that list all operators enabled by this class.
         /// </summary>
-        protected override string[] AllowedOperators
+        public override string[] AllowedOperators
         {
             // The base class checks the operator string against this list, so a SqlOperator whose
             // string value is not one of these five is rejected. A new array is returned on each

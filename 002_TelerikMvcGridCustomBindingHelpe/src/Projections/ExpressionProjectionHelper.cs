@@ -3,6 +3,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Type;
 using TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates;
+using Expression = System.Linq.Expressions.Expression;
 
 namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
 {
@@ -32,12 +33,12 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
 
             var sExpression = _expression.ToSqlString();
             // For count, the expression becomes a WHERE condition and matching rows are counted,
-            // instead of being the aggregate's argument.
+            // instead of being the aggregate's argument. BetterSqlProjection adds the alias.
             if (aggregateMethod.Equals("count"))
             {
                 var sqlCriterion = new BetterSqlCriterion(sExpression);
                 _queryOver.RootCriteria.Add(sqlCriterion);
-                sqlExpression = string.Format("count(*) as {0}", ResultAlias);
+                sqlExpression = "count(*)";
             }
             else
             {
@@ -83,7 +84,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
 
         public IFutureValue<TResult> Average<TResult>()
         {
-            return BuildProjection<TResult>("average");
+            return BuildProjection<TResult>("avg");
         }
 
         public IFutureValue<object> Min()

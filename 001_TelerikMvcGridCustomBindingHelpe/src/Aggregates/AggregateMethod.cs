@@ -1,0 +1,12 @@
+namespace TelerikMvcGridCustomBindingHelper.Aggregates
+{
+    public enum AggregateMethod
+    {
+        Sum,
+        Count,
+        Average,
+        Min,
+        Max,
+        Custom
+    }
+}
