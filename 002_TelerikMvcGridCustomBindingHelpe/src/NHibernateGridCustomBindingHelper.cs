@@ -492,29 +492,29 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
         }
 
         /// <summary>
-        /// Changes the caller's sortDescriptors list: each grouped member is moved to its end with
+        /// Changes the caller's sortDescriptors list: each grouped member is moved to its start with
         /// the group's direction.
         /// </summary>
         private static IQueryOver<TEntity, TEntity> ApplySorting(IQueryOver<TEntity, TEntity> queryOver, IList<SortDescriptor> sortDescriptors, IList<GroupDescriptor> groupDescriptors = null)
         {
             if (groupDescriptors != null && groupDescriptors.Any())
             {
-                // Groups [A, B] with sorts [X] leave the list as [X, B, A]. The reversed walk
-                // below then adds orders A, B, X, so rows come out ordered by group first and
-                // within each group by the user's sort.
+                // Groups [A, B] with sorts [X] leave the list as [A, B, X]. The walk below then
+                // adds orders A, B, X, so rows come out ordered by group first and within each
+                // group by the user's sort.
                 foreach (var groupDescriptor in groupDescriptors.Reverse())
                 {
                     if (sortDescriptors.ToList().Exists(x => x.Member.Equals(groupDescriptor.Member)))
                         sortDescriptors.Remove(sortDescriptors.Single(x => x.Member.Equals(groupDescriptor.Member)));
 
                     SortDescriptor newSortDescriptor = new SortDescriptor { Member = groupDescriptor.Member, SortDirection = groupDescriptor.SortDirection };
-                    sortDescriptors.Add(newSortDescriptor);
+                    sortDescriptors.Insert(0, newSortDescriptor);
                 }
             }
 
             if (sortDescriptors.Any())
             {
-                foreach (var sortDescriptor in sortDescriptors.Reverse())
+                foreach (var sortDescriptor in sortDescriptors)
                 {
                     var gridPropertyInfo = GetGridPropertyInfo(sortDescriptor.Member);
 
@@ -605,42 +605,38 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
 
         #region Client side operations
 
-        private IQueryOver<TEntity, TEntity> ApplyFiltering(IQueryOver<TEntity, TEntity> queryOver, IList<IFilterDescriptor> filterDescriptors, FilterCompositionLogicalOperator logicalOperator = FilterCompositionLogicalOperator.And)
+        private IQueryOver<TEntity, TEntity> ApplyFiltering(IQueryOver<TEntity, TEntity> queryOver, IList<IFilterDescriptor> filterDescriptors)
         {
-            // An empty filter list returns the query unchanged.
-            if (filterDescriptors.Any())
-            {
-                var whereClause = new QueryOverDynamicWhereClause<TEntity, TViewModel>();
+            var whereClause = BuildWhereClause(filterDescriptors, FilterCompositionLogicalOperator.And);
 
-                foreach (var filterDescriptor in filterDescriptors.Reverse())
-                {
-                    if (filterDescriptor is CompositeFilterDescriptor)
-                    {
-                        var compositeFilterDescriptor = filterDescriptor as CompositeFilterDescriptor;
-                        // A nested composite is applied at once through its own call, with its own
-                        // operator, as a separate restriction on the query. This level's clause is
-                        // added only after the loop.
-                        queryOver = ApplyFiltering(queryOver, compositeFilterDescriptor.FilterDescriptors, compositeFilterDescriptor.LogicalOperator);
-                    }
-                    else
-                    {
-                        var filter = (FilterDescriptor)filterDescriptor;
-
-                        var value = new QueryOverDynamicWhereClause<TEntity, TViewModel>(filter, CaseInsensitiveField, AcceptNullValuesWhenFilteringField, QueryValueResolvers);
-
-                        if (logicalOperator == FilterCompositionLogicalOperator.And)
-                            whereClause.AndAlso(value);
-                        else
-                            whereClause.OrElse(value);
-                    }
-                }
-
-                // Composites alone leave this clause empty, so no extra Where is added.
-                if (whereClause.HasFilters())
-                    queryOver = queryOver.Where<TEntity, TViewModel>(whereClause);
-            }
+            // No filters leave the query unchanged.
+            if (whereClause.HasFilters())
+                queryOver = queryOver.Where<TEntity, TViewModel>(whereClause);
 
             return queryOver;
+        }
+
+        /// <summary>
+        /// The filters joined by the operator; a nested composite joins as one condition with its own operator.
+        /// </summary>
+        private QueryOverDynamicWhereClause<TEntity, TViewModel> BuildWhereClause(IList<IFilterDescriptor> filterDescriptors, FilterCompositionLogicalOperator logicalOperator)
+        {
+            var whereClause = new QueryOverDynamicWhereClause<TEntity, TViewModel>();
+
+            foreach (var filterDescriptor in filterDescriptors.Reverse())
+            {
+                var compositeFilterDescriptor = filterDescriptor as CompositeFilterDescriptor;
+                var value = compositeFilterDescriptor != null
+                    ? BuildWhereClause(compositeFilterDescriptor.FilterDescriptors, compositeFilterDescriptor.LogicalOperator)
+                    : new QueryOverDynamicWhereClause<TEntity, TViewModel>((FilterDescriptor)filterDescriptor, CaseInsensitiveField, AcceptNullValuesWhenFilteringField, QueryValueResolvers);
+
+                if (logicalOperator == FilterCompositionLogicalOperator.And)
+                    whereClause.AndAlso(value);
+                else
+                    whereClause.OrElse(value);
+            }
+
+            return whereClause;
         }
         #endregion
     }

@@ -66,7 +66,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                         sqlString: properties,
                         alias: "betterSqlProjectionResult",
                         type: null,
-                        group: true);
+                        group: false);
                 }
 
                 return _propertyProjection;
