@@ -152,30 +152,30 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                 case ExpressionType.Add:
                     {
                         var ex = (BinaryExpression)expression;
-                        // Operands are joined without parentheses, in tree order, left operand
-                        // first.
-                        return string.Format("{0} + {1}",
+                        // Each operation is parenthesized so the tree's grouping survives, left
+                        // operand first.
+                        return string.Format("({0} + {1})",
                                                 ex.Left.ToSqlString(isConditionalExpression),
                                                 ex.Right.ToSqlString(isConditionalExpression));
                     }
                 case ExpressionType.Subtract:
                     {
                         var ex = (BinaryExpression)expression;
-                        return string.Format("{0} - {1}",
+                        return string.Format("({0} - {1})",
                                                 ex.Left.ToSqlString(isConditionalExpression),
                                                 ex.Right.ToSqlString(isConditionalExpression));
                     }
                 case ExpressionType.Multiply:
                     {
                         var ex = (BinaryExpression)expression;
-                        return string.Format("{0} * {1}",
+                        return string.Format("({0} * {1})",
                                                 ex.Left.ToSqlString(isConditionalExpression),
                                                 ex.Right.ToSqlString(isConditionalExpression));
                     }
                 case ExpressionType.Divide:
                     {
                         var ex = (BinaryExpression)expression;
-                        return string.Format("{0} / {1}",
+                        return string.Format("({0} / {1})",
                                                 ex.Left.ToSqlString(isConditionalExpression),
                                                 ex.Right.ToSqlString(isConditionalExpression));
                     }

@@ -232,14 +232,14 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
 
                 // The substitute conditions are ORed together, then ORed with the existing
                 // predicate. For substitutes "" and "N/A" on a string column this gives predicate
-                // OR col = '' OR col = 'N/A'.
+                // OR col = '' OR col = 'N/A'; not-equals ANDs the negated ones instead.
                 var predicate = nullValues.Select(
                     nullValue =>
                         this.BuildPredicateThatAcceptNullValues(
                             null, nullValue, useNotEquals: useNotEquals, caseInsensitive: caseInsensitive))
-                    .Aggregate((ICriterion)null, this.OrElse);
+                    .Aggregate((ICriterion)null, useNotEquals ? this.AndAlso : this.OrElse);
 
-                return this.OrElse(this.Predicate, predicate);
+                return useNotEquals ? this.AndAlso(this.Predicate, predicate) : this.OrElse(this.Predicate, predicate);
             }
             // Without substitutes, only a plain IS NULL (or IS NOT NULL) check is ORed onto the
             // existing predicate.
@@ -324,8 +324,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
         }
 
         /// <summary>
-        /// Each negated substitute is also ORed, so a row passes if it differs from at least one
-        /// substitute; with two or more distinct values, almost every row passes.
+        /// The negated substitutes are ANDed, so a row passes only if it differs from every
+        /// substitute; a NULL column differs from each non-null substitute.
         /// </summary>
         private static ICriterion GetNotEqualsBooleanSubstitutePredicate(IEnumerable<object> substitutes, IProjection prop)
         {
@@ -334,13 +334,13 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                     {
                         if (substitute != null)
                         {
-                            return Restrictions.Not(Restrictions.Eq(prop, substitute));
+                            return Restrictions.Or(Restrictions.Not(Restrictions.Eq(prop, substitute)), Restrictions.IsNull(prop));
                         }
 
                         return Restrictions.IsNotNull(prop);
                     }).Aggregate(
                         (ICriterion)null, 
-                        (current, expression) => current == null ? expression : Restrictions.Or(current, expression));
+                        (current, expression) => current == null ? expression : Restrictions.And(current, expression));
 
             return predicate;
         }
