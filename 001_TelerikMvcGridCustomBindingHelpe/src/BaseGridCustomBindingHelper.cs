@@ -129,7 +129,7 @@ namespace TelerikMvcGridCustomBindingHelper
                 if (method == AggregateMethod.Custom)
                 {
                     if (InheritedClassCustomAggregateCalculatorField != null)
-                        value = InheritedClassCustomAggregateCalculatorField.GetValueFromGroup(viewModels, EntitiesField, key, descriptor.Member);
+                        value = InheritedClassCustomAggregateCalculatorField.GetValueFromGroup(viewModels, rows.All(x => x.Value != null) ? rows.Select(x => x.Value).ToList() : null, key, GetGridPropertyInfo(descriptor.Member).PropertyPath);
                     else if (_entitiesCustomAggregateFunction != null && rows.All(x => x.Value != null))
                         value = _entitiesCustomAggregateFunction(rows.Select(x => x.Value).AsQueryable());
                     else if (_viewModelsCustomAggregateFunction != null)

@@ -195,6 +195,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                     // If the grid field cannot be resolved to a property path, the raw field name
                     // is used as the path instead.
                     aggregateProperty = GetGridPropertyInfo(property).PropertyPath;
+                    if (aggregateProperty.Contains('.'))
+                        queryOver.CreateCriteria(Generator.GetCriteriaAliasFor(aggregateProperty));
                 }
                 catch
                 {
@@ -233,11 +235,11 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                         // silently.
                         if (_queryOverExpressionCustomAggregateFunction != null)
                         {
-                            customAggregatesContainers.Add(new CustomAggregatesContainer(property, _queryOverExpressionCustomAggregateFunction.Invoke(queryOver), AggregateMethod.Custom)); 
+                            customAggregatesContainers.Add(new CustomAggregatesContainer(property, _queryOverExpressionCustomAggregateFunction.Invoke(queryOver.Clone()), AggregateMethod.Custom)); 
                         }
                         else if (InheritedClassCustomAggregateCalculatorField != null)
                         {
-                            customAggregatesContainers.Add(new CustomAggregatesContainer(property, ((CustomAggregateFunction)InheritedClassCustomAggregateCalculatorField).GetValue(queryOver), AggregateMethod.Custom));
+                            customAggregatesContainers.Add(new CustomAggregatesContainer(property, ((CustomAggregateFunction)InheritedClassCustomAggregateCalculatorField).GetValue(queryOver.Clone()), AggregateMethod.Custom));
                         }
                         break;
                 }
@@ -372,10 +374,10 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                     case AggregateMethod.Sum:
                         // Results are typed decimal?, so null values are ignored. Over no rows,
                         // Sum gives 0 while Average, Min and Max give null. Count below counts
-                        // every row, nulls included.
+                        // the rows whose condition holds, as the SQL count does.
                         return query.Select(expression.Expression).Sum(o => (decimal?)o);
                     case AggregateMethod.Count:
-                        return query.Select(expression.Expression).Count();
+                        return query.Select(expression.Expression).Count(o => (bool)o);
                     case AggregateMethod.Average:
                         return query.Select(expression.Expression).Average(o => (decimal?)o);
                     case AggregateMethod.Min:

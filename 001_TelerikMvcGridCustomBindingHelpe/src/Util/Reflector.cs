@@ -13,7 +13,7 @@ namespace TelerikMvcGridCustomBindingHelper.Util
         public static string GetMemberName(LambdaExpression expression)
         {
             var body = expression.Body;
-            while (body.NodeType == ExpressionType.Convert || body.NodeType == ExpressionType.ConvertChecked)
+            while (body.NodeType == ExpressionType.Convert || body.NodeType == ExpressionType.ConvertChecked || body.NodeType == ExpressionType.TypeAs)
                 body = ((UnaryExpression)body).Operand;
 
             var member = body as MemberExpression;
