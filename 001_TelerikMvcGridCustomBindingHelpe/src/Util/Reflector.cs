@@ -41,10 +41,6 @@ namespace TelerikMvcGridCustomBindingHelper.Util
 
             if (targetType.IsEnum)
                 return value is string ? Enum.Parse(targetType, (string)value, true) : Enum.ToObject(targetType, value);
-            if (targetType == typeof(Guid))
-                return new Guid(value.ToString());
-            if (targetType == typeof(DateTime) && value is string)
-                return DateTime.Parse((string)value, provider, DateTimeStyles.RoundtripKind);
 
             return Convert.ChangeType(value, targetType, provider);
         }
