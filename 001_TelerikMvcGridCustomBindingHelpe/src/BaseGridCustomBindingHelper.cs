@@ -121,6 +121,7 @@ namespace TelerikMvcGridCustomBindingHelper
         {
             var values = new Dictionary<string, AggregatesContainer>();
             var viewModels = rows.Select(x => x.Key).ToList();
+            var entities = rows.All(x => x.Value != null) ? rows.Select(x => x.Value).ToList() : null;
 
             foreach (var function in descriptor.AggregateFunctions)
             {
@@ -129,9 +130,9 @@ namespace TelerikMvcGridCustomBindingHelper
                 if (method == AggregateMethod.Custom)
                 {
                     if (InheritedClassCustomAggregateCalculatorField != null)
-                        value = InheritedClassCustomAggregateCalculatorField.GetValueFromGroup(viewModels, rows.All(x => x.Value != null) ? rows.Select(x => x.Value).ToList() : null, key, GetGridPropertyInfo(descriptor.Member).PropertyPath);
-                    else if (_entitiesCustomAggregateFunction != null && rows.All(x => x.Value != null))
-                        value = _entitiesCustomAggregateFunction(rows.Select(x => x.Value).AsQueryable());
+                        value = InheritedClassCustomAggregateCalculatorField.GetValueFromGroup(viewModels, entities, key, GetGridPropertyInfo(descriptor.Member).PropertyPath);
+                    else if (_entitiesCustomAggregateFunction != null && entities != null)
+                        value = _entitiesCustomAggregateFunction(entities.AsQueryable());
                     else if (_viewModelsCustomAggregateFunction != null)
                         value = _viewModelsCustomAggregateFunction(viewModels.AsQueryable());
                     else

@@ -26,9 +26,7 @@ namespace TelerikMvcGridCustomBindingHelper.DynamicQuery
             InnerFilterDescriptor = filterDescriptor;
             GridPropertyInfo = BaseGridCustomBindingHelper<TEntity, TViewModel>.GetGridPropertyInfo(filterDescriptor.Member);
             TargetProperty = GridPropertyInfo.PropertyPath;
-            _propertiesPaths.AddRange(TargetProperty != null
-                                          ? new[] { TargetProperty }
-                                          : GridPropertyInfo.CustomExpression != null ? GridPropertyInfo.CustomExpression.GetAllPropertiesPaths() : new string[0]);
+            _propertiesPaths.AddRange(GridPropertyInfo.GetPropertiesPaths());
 
             var value = valueResolvers == null ? filterDescriptor.Value : valueResolvers.Resolve(filterDescriptor.Member, filterDescriptor.Value);
             var hasBooleanSubstitutes = GridPropertyInfo.TrueSubstitutes != null;

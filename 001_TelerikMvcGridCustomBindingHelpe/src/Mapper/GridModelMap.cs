@@ -89,5 +89,15 @@ namespace TelerikMvcGridCustomBindingHelper.Mapper
         public IList<object> TrueSubstitutes { get; internal set; }
 
         public IList<object> FalseSubstitutes { get; internal set; }
+
+        /// <summary>
+        /// The entity property paths the member reads: its path, or those inside its custom expression.
+        /// </summary>
+        internal IEnumerable<string> GetPropertiesPaths()
+        {
+            return PropertyPath != null ? new[] { PropertyPath }
+                   : CustomExpression != null ? CustomExpression.GetAllPropertiesPaths()
+                   : new string[0];
+        }
     }
 }

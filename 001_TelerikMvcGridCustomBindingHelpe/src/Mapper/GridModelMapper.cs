@@ -75,8 +75,8 @@ namespace TelerikMvcGridCustomBindingHelper.Mapper
             var readers = new List<Tuple<PropertyInfo, GridPropertyInfo, Func<TSource, object>>>();
             foreach (var property in typeof(TDest).GetProperties().Where(x => x.CanWrite))
             {
-                var info = GetPropertyMap<TSource, TDest>(property.Name);
-                if (info == null || (info.PropertyPath == null && info.CustomExpression == null))
+                var info = GetMappedProperty<TSource, TDest>(property.Name);
+                if (info == null)
                     continue;
                 var path = info.PropertyPath;
                 var read = info.CustomExpression != null
@@ -107,10 +107,18 @@ namespace TelerikMvcGridCustomBindingHelper.Mapper
                 return;
             foreach (var property in typeof(TResult).GetProperties().Where(x => x.CanWrite))
             {
-                var info = GetPropertyMap<TSource, TResult>(property.Name);
-                if (info == null || (info.PropertyPath == null && info.CustomExpression == null))
+                if (GetMappedProperty<TSource, TResult>(property.Name) == null)
                     throw new InvalidOperationException(string.Format("The member \"{0}.{1}\" maps to no property of {2}.", typeof(TResult).Name, property.Name, typeof(TSource).Name));
             }
+        }
+
+        /// <summary>
+        /// The member's map when it has a path or a custom expression to read, else null.
+        /// </summary>
+        private static GridPropertyInfo GetMappedProperty<TSource, TDest>(string member)
+        {
+            var info = GetPropertyMap<TSource, TDest>(member);
+            return info == null || (info.PropertyPath == null && info.CustomExpression == null) ? null : info;
         }
 
         private static object ReadPath(object item, string path)

@@ -48,10 +48,7 @@ namespace TelerikMvcGridCustomBindingHelper.Projections
             foreach (var property in typeof(TResult).GetProperties().Where(x => x.CanWrite))
             {
                 var info = GridModelMapper.GetPropertyMap<TSource, TResult>(property.Name);
-                var paths = info == null ? new string[0]
-                            : info.CustomExpression != null ? info.CustomExpression.GetAllPropertiesPaths()
-                            : new[] { info.PropertyPath };
-                foreach (var path in paths.Where(x => x != null))
+                foreach (var path in info == null ? new string[0] : info.GetPropertiesPaths())
                     selector.PropertyMaps[path] = property.Name;
             }
             if (options != null)
