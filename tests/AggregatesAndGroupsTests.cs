@@ -17,22 +17,11 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             return new AggregateDescriptor { Member = member, Aggregates = methods.Select(m => new AggregateFunction { SourceField = member, AggregateMethodName = m }).ToList() };
         }
 
-        private static object Value(object aggregates, string member, string method)
-        {
-            return ((IDictionary<string, object>)((IDictionary<string, object>)aggregates)[member])[method.ToLowerInvariant()];
-        }
-
-        private static GridModel Run(GridCommand command, bool ignoreGroupAggregates = false)
-        {
-            using (var session = Db.Open())
-                return new NHibernateGridCustomBindingHelper<Order, OrderViewModel>(command, session.QueryOver<Order>()).IgnoreGroupAggregates(ignoreGroupAggregates).BuildGridModel();
-        }
-
         private static void AssertFive(object aggregates, IEnumerable<Order> rows)
         {
             var prices = rows.Select(x => x.Price).ToList();
             Assert.Equal(new[] { prices.Sum(), prices.Count, Math.Round(prices.Average(), 4), prices.Min(), prices.Max() },
-                         Methods.Select(m => Math.Round(Convert.ToDecimal(Value(aggregates, "Price", m)), 4)));
+                         Methods.Select(m => Math.Round(Convert.ToDecimal(Db.AggregateValue(aggregates, "Price", m)), 4)));
         }
 
         [Fact]
@@ -45,7 +34,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             command.GroupDescriptors.Add(new GroupDescriptor { Member = "Quantity" });
             command.Aggregates.Add(Agg("Price", Methods));
 
-            var model = Run(command);
+            var model = Db.Run(command);
 
             var rows = Db.Orders.Where(x => x.Price > 1).ToList();
             AssertFive(model.Aggregates, rows);
@@ -68,11 +57,11 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             command.Aggregates.Add(Agg("CustomerName", "Min", "Max"));
             command.Aggregates.Add(Agg("Quantity", "Sum"));
 
-            var model = Run(command);
+            var model = Db.Run(command);
 
-            Assert.Equal("Ann", Value(model.Aggregates, "CustomerName", "Min"));
-            Assert.Equal("cid", Value(model.Aggregates, "CustomerName", "Max"));
-            Assert.Equal(Db.Orders.Sum(x => x.Flags), Convert.ToInt32(Value(model.Aggregates, "Quantity", "Sum")));
+            Assert.Equal("Ann", Db.AggregateValue(model.Aggregates, "CustomerName", "Min"));
+            Assert.Equal("cid", Db.AggregateValue(model.Aggregates, "CustomerName", "Max"));
+            Assert.Equal(Db.Orders.Sum(x => x.Flags), Convert.ToInt32(Db.AggregateValue(model.Aggregates, "Quantity", "Sum")));
         }
 
         [Fact]
@@ -83,15 +72,15 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             command.GroupDescriptors.Add(new GroupDescriptor { Member = "CustomerName", AggregateFunctions = { new AggregateFunction { SourceField = "Quantity", AggregateMethodName = "Sum" } } });
             command.Aggregates.Add(Agg("Price", "Max"));
 
-            var model = Run(command, true);
+            var model = Db.Run(command, true);
 
             var group = Assert.Single(model.Data.Cast<CustomAggregateFunctionsGroup>());
             Assert.Equal("Ann", group.Key);
             Assert.False(group.HasSubgroups);
             Assert.Equal(2, group.Items.Cast<OrderViewModel>().Count(x => x.CustomerName == "Ann"));
             Assert.Equal("Quantity", Assert.Single(group.Aggregates).Key);
-            Assert.Equal(7, Convert.ToInt32(Value(group.Aggregates, "Quantity", "Sum")));
-            Assert.Equal(7.80m, Convert.ToDecimal(Value(model.Aggregates, "Price", "Max")));
+            Assert.Equal(7, Convert.ToInt32(Db.AggregateValue(group.Aggregates, "Quantity", "Sum")));
+            Assert.Equal(7.80m, Convert.ToDecimal(Db.AggregateValue(model.Aggregates, "Price", "Max")));
         }
     }
 }

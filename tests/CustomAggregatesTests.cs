@@ -58,7 +58,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
 
         private static decimal Value(object aggregates, string member = "Total", string method = "custom")
         {
-            return Math.Round(Convert.ToDecimal(((IDictionary<string, object>)((IDictionary<string, object>)aggregates)[member])[method]), 4);
+            return Math.Round(Convert.ToDecimal(Db.AggregateValue(aggregates, member, method)), 4);
         }
 
         private static void AssertTotalAndGroups(Action<Helper> register, string method)

@@ -5,6 +5,8 @@ using NHibernate.Dialect;
 using NHibernate.Driver;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Tool.hbm2ddl;
+using Telerik.Web.Mvc;
+using TelerikMvcGridCustomBindingHelper.NHibernate;
 using TelerikMvcGridCustomBindingHelper.Mapper;
 using Xunit;
 
@@ -55,6 +57,19 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
         public static ISession Open()
         {
             return SessionFactory.OpenSession();
+        }
+
+        /// <summary>The grid model of the command over all orders.</summary>
+        public static GridModel Run(GridCommand command, bool ignoreGroupAggregates = false)
+        {
+            using (var session = Open())
+                return new NHibernateGridCustomBindingHelper<Order, OrderViewModel>(command, session.QueryOver<Order>()).IgnoreGroupAggregates(ignoreGroupAggregates).BuildGridModel();
+        }
+
+        /// <summary>One value of a grid's or a group's aggregates: member -> (method -> value).</summary>
+        public static object AggregateValue(object aggregates, string member, string method)
+        {
+            return ((IDictionary<string, object>)((IDictionary<string, object>)aggregates)[member])[method.ToLowerInvariant()];
         }
 
         /// <summary>

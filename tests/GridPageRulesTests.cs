@@ -19,12 +19,6 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             return new CompositeFilterDescriptor { LogicalOperator = op, FilterDescriptors = filters.ToList() };
         }
 
-        private static GridModel Run(GridCommand command)
-        {
-            using (var session = Db.Open())
-                return new NHibernateGridCustomBindingHelper<Order, OrderViewModel>(command, session.QueryOver<Order>()).BuildGridModel();
-        }
-
         private static string Products(GridModel model, bool sorted = true)
         {
             var names = model.Data.Cast<OrderViewModel>().Select(x => x.Product);
@@ -52,7 +46,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             var command = new GridCommand();
             command.FilterDescriptors.Add(F(member, op, value));
 
-            var model = Run(command);
+            var model = Db.Run(command);
 
             Assert.Equal(expected, Products(model));
             Assert.Equal(expected.Split(',').Length, model.Total);
@@ -75,7 +69,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
 
             command.FilterDescriptors.Add(F("CustomerName", FilterOperator.IsNotEqualTo, "cid"));
 
-            var model = Run(command);
+            var model = Db.Run(command);
 
             Assert.Equal(expected, Products(model, sorted: false));
             Assert.Equal(8, model.Total);
@@ -89,7 +83,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             var or = C(FilterCompositionLogicalOperator.Or, F("Product", FilterOperator.StartsWith, "P"), F("Total", FilterOperator.IsGreaterThan, "15"));
             var orWithAnd = C(FilterCompositionLogicalOperator.Or, F("Product", FilterOperator.IsEqualTo, "Tea"), and);
 
-            Func<IFilterDescriptor, GridModel> run = filter => Run(new GridCommand { FilterDescriptors = { filter } });
+            Func<IFilterDescriptor, GridModel> run = filter => Db.Run(new GridCommand { FilterDescriptors = { filter } });
 
             Assert.Equal("Apples,Pears", Products(run(and)));
             Assert.Equal("Cheese,Coffee,Eggs,Pears,Plums", Products(run(or)));
@@ -124,9 +118,9 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             var filter = new GridCommand { FilterDescriptors = { F("Colour", FilterOperator.IsEqualTo, "red") } };
             var containedIn = new GridCommand { FilterDescriptors = { F("Product", FilterOperator.IsContainedIn, "Tea") } };
 
-            Assert.Contains("\"Colour\"", Assert.Throws<ArgumentException>(() => Run(sort)).Message);
-            Assert.Contains("\"Colour\"", Assert.Throws<ArgumentException>(() => Run(filter)).Message);
-            Assert.Contains("IsContainedIn", Assert.Throws<NotSupportedException>(() => Run(containedIn)).Message);
+            Assert.Contains("\"Colour\"", Assert.Throws<ArgumentException>(() => Db.Run(sort)).Message);
+            Assert.Contains("\"Colour\"", Assert.Throws<ArgumentException>(() => Db.Run(filter)).Message);
+            Assert.Contains("IsContainedIn", Assert.Throws<NotSupportedException>(() => Db.Run(containedIn)).Message);
         }
     }
 }
