@@ -88,11 +88,11 @@ namespace TelerikMvcGridCustomBindingHelper.DynamicQuery
             // placeholders of the other clause fall onto its values at the end of this list.
             _values.AddRange(anotherDynamicWhereClause._values);
             base.MergePredicateFrom(anotherDynamicWhereClause, useOrElse);
-            // With no string predicate left, only the other clause's expression can carry a
-            // filter.
-            if (Predicate == null)
+            // With no string predicate left, only the custom expressions can carry a filter: one
+            // alone is kept, two are combined below.
+            if (Predicate == null && (CustomExpression == null || anotherDynamicWhereClause.CustomExpression == null))
             {
-                _customExpression = anotherDynamicWhereClause.CustomExpression;
+                _customExpression = CustomExpression ?? anotherDynamicWhereClause.CustomExpression;
             }
             else if (CustomExpression == null)
             {
@@ -140,7 +140,8 @@ namespace TelerikMvcGridCustomBindingHelper.DynamicQuery
             // renumbered.
             if (left.IsNullOrWhiteSpace()) return right;
             if (right.IsNullOrWhiteSpace()) return left;
-            string resultPredicate = string.Format("{0} {1} {2}", left, (useOrElse ? "||" : "&&"), right);
+            // Each side is parenthesized, so an OR inside one side stays within it when joined with &&.
+            string resultPredicate = string.Format("({0}) {1} ({2})", left, (useOrElse ? "||" : "&&"), right);
             var splits = resultPredicate.Split('@');
             // Walks each '@' and rewrites the digits after it to the index of that '@' in the
             // joined text. This keeps placeholders matching _values, which grows in the same
@@ -194,7 +195,7 @@ namespace TelerikMvcGridCustomBindingHelper.DynamicQuery
                         if (GridPropertyInfo.PropertyType == typeof(string) && convertedValue != null && nullSubstitutes.IsCaseInsensitive)
                         {
                             convertedValue =
-                                ((string)convertedValue).ToLower(GridModelMapper.ConfigurationObject.DefaultCulture);
+                                ((string)convertedValue).ToLowerInvariant();
                             // Once any substitute is a lowered string, every later comparison in
                             // this loop uses the case-insensitive form.
                             substituteIsString = true;
@@ -393,9 +394,9 @@ namespace TelerikMvcGridCustomBindingHelper.DynamicQuery
 
         protected override string BuildPredicateCaseInsensitive(string value)
         {
-            // The value is lowered with the configured culture, while the property side uses
-            // ToLowerInvariant. Both sides are compared in lower case.
-            _values.Add(value.ToLower(GridModelMapper.ConfigurationObject.DefaultCulture));
+            // The value and the property side are both lowered with ToLowerInvariant, so both
+            // sides are compared in the same lower case.
+            _values.Add(value.ToLowerInvariant());
             var targetProperty = string.Format("{0}.ToLowerInvariant()", TargetProperty);
             // Only string operators are accepted here. Ordering comparisons throw
             // NotSupportedException.
