@@ -56,12 +56,14 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             var command = new GridCommand();
             command.Aggregates.Add(Agg("CustomerName", "Min", "Max"));
             command.Aggregates.Add(Agg("Quantity", "Sum"));
+            command.Aggregates.Add(Agg("ReferrerName", "Min"));
 
             var model = Db.Run(command);
 
             Assert.Equal("Ann", Db.AggregateValue(model.Aggregates, "CustomerName", "Min"));
             Assert.Equal("cid", Db.AggregateValue(model.Aggregates, "CustomerName", "Max"));
             Assert.Equal(Db.Orders.Sum(x => x.Flags), Convert.ToInt32(Db.AggregateValue(model.Aggregates, "Quantity", "Sum")));
+            Assert.Equal("Ann", Db.AggregateValue(model.Aggregates, "ReferrerName", "Min"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using NHibernate;
 using NHibernate.Cfg;
+using NHibernate.Context;
 using NHibernate.Dialect;
 using NHibernate.Driver;
 using NHibernate.Mapping.ByCode;
@@ -19,6 +20,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
     {
         public virtual int Id { get; set; }
         public virtual string Name { get; set; }
+        public virtual Customer Referrer { get; set; }
     }
 
     public class Order
@@ -37,6 +39,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
     {
         public int Id { get; set; }
         public string CustomerName { get; set; }
+        public string ReferrerName { get; set; }
         public string Product { get; set; }
         public decimal Price { get; set; }
         public int Quantity { get; set; }
@@ -73,13 +76,14 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
         }
 
         /// <summary>
-        /// The map every test starts from: CustomerName -> Customer.Name, Total -> Price * Quantity, and
-        /// Active stored as "Y" for true, "N" or null for false.
+        /// The map every test starts from: CustomerName -> Customer.Name, ReferrerName -> Customer.Referrer.Name,
+        /// Total -> Price * Quantity, and Active stored as "Y" for true, "N" or null for false.
         /// </summary>
         public static GridModelMap<Order, OrderViewModel> CreateMap()
         {
             return GridModelMapper.CreateMap<Order, OrderViewModel>()
                 .MapProperty(vm => vm.CustomerName, o => o.Customer.Name)
+                .MapProperty(vm => vm.ReferrerName, o => o.Customer.Referrer.Name)
                 .MapProperty(vm => vm.Total, o => o.Price * o.Quantity)
                 .SetBooleanSubstitutes(vm => vm.Active, new object[] { "Y" }, new object[] { "N", null });
         }
@@ -94,12 +98,14 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
                 db.Driver<NpgsqlDriver>();
                 db.Dialect<PostgreSQL83Dialect>();
             });
+            configuration.CurrentSessionContext<ThreadStaticSessionContext>();
             var mapper = new ModelMapper();
             mapper.Class<Customer>(m =>
             {
                 m.Table("test_customer");
                 m.Id(x => x.Id, id => id.Generator(Generators.Identity));
                 m.Property(x => x.Name);
+                m.ManyToOne(x => x.Referrer, x => x.Column("referrer_id"));
             });
             mapper.Class<Order>(m =>
             {
@@ -139,6 +145,10 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             {
                 foreach (var customer in new[] { ann, bob, cid, dan })
                     session.Save(customer);
+                ann.Referrer = bob;
+                bob.Referrer = cid;
+                cid.Referrer = dan;
+                dan.Referrer = ann;
                 foreach (var order in Orders)
                     session.Save(order);
                 transaction.Commit();

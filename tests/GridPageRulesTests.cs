@@ -39,6 +39,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
         [InlineData("Product", FilterOperator.Contains, "ea", "Bread,Pears,Tea")]
         [InlineData("Product", FilterOperator.DoesNotContain, "e", "Eggs,Jam,Milk,Plums")]
         [InlineData("CustomerName", FilterOperator.IsEqualTo, "Bob", "Bread,Cheese,Milk")]
+        [InlineData("ReferrerName", FilterOperator.IsEqualTo, "Bob", "Apples,Pears,Plums")]
         [InlineData("Total", FilterOperator.IsGreaterThan, "10", "Cheese,Coffee,Eggs")]
         public void FilterOperatorsGiveTheRowsAndTheirTotal(string member, FilterOperator op, string value, string expected)
         {
@@ -56,6 +57,7 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
         [InlineData("Price-", "Cheese,Jam,Bread,Plums")]
         [InlineData("Total", "Plums,Bread,Jam,Pears")]
         [InlineData("CustomerName,Total-", "Apples,Pears,Plums,Cheese")]
+        [InlineData("ReferrerName,Total", "Jam,Eggs,Plums,Pears")]
         public void SortsOrderTheFilteredFirstPage(string sorts, string expected)
         {
             Db.CreateMap();

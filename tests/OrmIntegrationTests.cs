@@ -57,6 +57,8 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
             Assert.Equal(1, statistics.SessionCloseCount);
             Assert.Equal(1, statistics.TransactionCount);
             Assert.Equal(failing ? 0 : 1, statistics.SuccessfulTransactionCount);
+            // The closed session left the thread's session context, so the next grid gets a new one.
+            AssertQuantityOverOne(new NHibernateGridCustomBindingHelper<Order, OrderViewModel>(Command()).BuildGridModel());
         }
 
         [Fact]

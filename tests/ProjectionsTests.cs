@@ -34,11 +34,12 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
                 var orders = session.QueryOver<Order>().OrderBy(x => x.Id).Asc.Project().From<OrderViewModel>().ToList();
                 var views = session.QueryOver<Order>().OrderBy(x => x.Id).Asc.Project().To<OrderViewModel>();
 
-                Assert.Equal(Db.Orders.Select(x => new { x.Id, x.Product, x.Price, x.Quantity, x.Note, x.Active, x.Customer.Name }),
-                             orders.Select(x => new { x.Id, x.Product, x.Price, x.Quantity, x.Note, x.Active, x.Customer.Name }));
+                Assert.Equal(Db.Orders.Select(x => new { x.Id, x.Product, x.Price, x.Quantity, x.Note, x.Active, x.Customer.Name, Referrer = x.Customer.Referrer.Name }),
+                             orders.Select(x => new { x.Id, x.Product, x.Price, x.Quantity, x.Note, x.Active, x.Customer.Name, Referrer = x.Customer.Referrer.Name }));
                 Assert.All(orders, x => Assert.Equal(0, x.Flags + x.Customer.Id));
                 Assert.Equal(Db.Orders.Select(x => x.Price * x.Quantity), views.Select(x => x.Total));
                 Assert.Equal(Db.Orders.Select(x => x.Customer.Name), views.Select(x => x.CustomerName));
+                Assert.Equal(Db.Orders.Select(x => x.Customer.Referrer.Name), views.Select(x => x.ReferrerName));
             }
         }
 

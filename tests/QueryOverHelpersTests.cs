@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using NHibernate;
@@ -17,21 +18,42 @@ namespace TelerikMvcGridCustomBindingHelper.Tests
         public void ExpressionAggregatesAreFutureValues()
         {
             var o = Db.Orders;
+            var culture = CultureInfo.CurrentCulture;
+            // A culture that writes 3,5: the SQL keeps 3.5.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (var s = Db.Open())
             {
-                var sum = s.QueryOver<Order>().Sum(x => x.Price * (x.Quantity + 1));
-                var count = s.QueryOver<Order>().Count(x => x.Price > 3 && x.Note != "it's");
-                var avg = s.QueryOver<Order>().Average(x => x.Price);
-                var min = s.QueryOver<Order>().Min(x => x.Price - x.Quantity, NHibernateUtil.Double);
-                var max = s.QueryOver<Order>().Max(x => x.Quantity, NHibernateUtil.Int32);
-                var agg = s.QueryOver<Order>().Aggregate(x => x.Price * x.Quantity).Sum<decimal>();
+                // One query for all: a count's condition must not reach the other aggregates.
+                var q = s.QueryOver<Order>();
+                var count = q.Count(x => x.Price > 3.5m && x.Note != "it's");
+                var nulls = q.Count(x => x.Note == null);
+                var sum = q.Sum(x => x.Price * (x.Quantity + 1));
+                var avg = q.Average(x => x.Price);
+                var min = q.Min(x => x.Price - x.Quantity, NHibernateUtil.Double);
+                var max = q.Max(x => x.Quantity, NHibernateUtil.Int32);
+                var agg = q.Aggregate(x => x.Price * x.Quantity).Sum<decimal>();
 
                 Assert.Equal(o.Sum(x => x.Price * (x.Quantity + 1)), Convert.ToDecimal(sum.Value));
-                Assert.Equal(o.Count(x => x.Price > 3 && x.Note != null && x.Note != "it's"), Convert.ToInt32(count.Value));
+                Assert.Equal(o.Count(x => x.Price > 3.5m && x.Note != null && x.Note != "it's"), Convert.ToInt32(count.Value));
+                Assert.Equal(o.Count(x => x.Note == null), Convert.ToInt32(nulls.Value));
                 Assert.Equal(o.Average(x => x.Price), Convert.ToDecimal(avg.Value));
                 Assert.Equal((double)o.Min(x => x.Price - x.Quantity), min.Value);
                 Assert.Equal(o.Max(x => x.Quantity), max.Value);
                 Assert.Equal(o.Sum(x => x.Price * x.Quantity), agg.Value);
+                Assert.Equal(o.Count, q.List().Count);
+            }
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        [Fact]
+        public void SqlProjectionGroupsByItsOwnExpression()
+        {
+            using (var s = Db.Open())
+            {
+                var rows = s.CreateCriteria<Order>().SetProjection(P.ProjectionList()
+                    .Add(new BetterSqlProjection("{Quantity} * 2", "doubled", NHibernateUtil.Int32, group: true)).Add(P.RowCount())).List<object[]>();
+
+                Assert.Equal(Db.Orders.GroupBy(x => x.Quantity * 2).OrderBy(g => g.Key).Select(g => new object[] { g.Key, g.Count() }), rows.OrderBy(x => (int)x[0]));
             }
         }
 

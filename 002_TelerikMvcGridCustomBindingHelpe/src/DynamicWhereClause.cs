@@ -137,8 +137,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
     }
 
     /// <summary>
-    /// Each substitute becomes a negated match, and these too are joined with Or. A null substitute
-    /// becomes IS NOT NULL. An empty list gives null.
+    /// Each substitute becomes a negated match, and these are joined with And, so a row passes only
+    /// if it differs from every substitute. A null substitute becomes IS NOT NULL. An empty list gives null.
     /// </summary>
     private static ICriterion GetNotEqualsBooleanSubstitutePredicate(IEnumerable<string> substitutes, string prop)
     {
@@ -146,7 +146,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                                                 ? Restrictions.Not(Restrictions.Eq(prop, substitute))
                                                 : Restrictions.IsNotNull(prop))
                         .Aggregate((AbstractCriterion)null, (current, expression) =>
-                                                            ((object)current == null) ? expression : Restrictions.Or(current, expression));
+                                                            ((object)current == null) ? expression : Restrictions.And(current, expression));
     }
 
     private static GridPropertyInfo GetGridPropertyInfo(string viewModelPropertyName)

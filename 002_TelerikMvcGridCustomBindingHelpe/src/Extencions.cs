@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using NHibernate;
@@ -134,6 +135,13 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
             var mycriteria = queryOver.RootCriteria.GetCriteriaByPath(alias.AssociationPath);
             mycriteria = mycriteria ?? queryOver.RootCriteria.GetCriteriaByAlias(alias.AssociationPath);
             mycriteria = mycriteria ?? queryOver.RootCriteria.GetCriteriaByAlias(alias.TheAlias);
+            // A nested path needs the join of its parent path first, and takes the generated alias,
+            // because NHibernate reads only the first segment of a property path as an alias.
+            if (mycriteria == null && alias.AssociationPath.Contains('.'))
+            {
+                queryOver.CreateCriteria(Generator.GetCriteriaAliasFor(alias.AssociationPath));
+                mycriteria = queryOver.RootCriteria.CreateCriteria(alias.AssociationPath, alias.TheAlias);
+            }
             // The association path doubles as the alias, which is why the second lookup searches
             // aliases by the path.
             mycriteria = mycriteria ?? queryOver.RootCriteria.CreateCriteria(alias.AssociationPath, alias.AssociationPath);
@@ -209,19 +217,22 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                                                 ex.Left.ToSqlString(isConditionalExpression),
                                                 ex.Right.ToSqlString(isConditionalExpression));
                     }
+                // A comparison with null becomes an IS NULL or IS NOT NULL test.
                 case ExpressionType.Equal:
                     {
                         var ex = (BinaryExpression)expression;
-                        return string.Format("{0} = {1}",
+                        var right = ex.Right.ToSqlString(isConditionalExpression);
+                        return string.Format(right == "null" ? "{0} is {1}" : "{0} = {1}",
                                                 ex.Left.ToSqlString(isConditionalExpression),
-                                                ex.Right.ToSqlString(isConditionalExpression));
+                                                right);
                     }
                 case ExpressionType.NotEqual:
                     {
                         var ex = (BinaryExpression)expression;
-                        return string.Format("{0} <> {1}",
+                        var right = ex.Right.ToSqlString(isConditionalExpression);
+                        return string.Format(right == "null" ? "{0} is not {1}" : "{0} <> {1}",
                                                 ex.Left.ToSqlString(isConditionalExpression),
-                                                ex.Right.ToSqlString(isConditionalExpression));
+                                                right);
                     }
                 case ExpressionType.AndAlso:
                     {
@@ -232,14 +243,16 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                     }
 
                 // String constants get single quotes with embedded quotes doubled, so O'Brien
-                // becomes 'O''Brien'. Other constants use their plain ToString text. A null
-                // constant value throws here.
+                // becomes 'O''Brien'. A null constant is null. Other constants use their
+                // culture-invariant text, so 2.5 stays 2.5 under any culture.
                 case ExpressionType.Constant:
                     var const01 = (ConstantExpression)expression;
+                    if (const01.Value == null)
+                        return "null";
                     if (const01.Type == typeof(string))
                         return string.Format("'{0}'", const01.Value.ToString().Replace("'", "''"));
                     else
-                        return const01.Value.ToString();
+                        return Convert.ToString(const01.Value, CultureInfo.InvariantCulture);
 
                 // Only the body is rendered, so the lambda parameter never appears in the output.
                 case ExpressionType.Lambda:

@@ -197,6 +197,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                     aggregateProperty = GetGridPropertyInfo(property).PropertyPath;
                     if (aggregateProperty.Contains('.'))
                         queryOver.CreateCriteria(Generator.GetCriteriaAliasFor(aggregateProperty));
+                    aggregateProperty = Generator.GetCriteriaPropertyFor(aggregateProperty);
                 }
                 catch
                 {
@@ -592,7 +593,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
             // The join has to exist before the order refers to its alias.
             queryOver.CreateCriteria(neededCriteria);
 
-            var projection = global::NHibernate.Criterion.Projections.Property(neededCriteria.SourceValue);
+            var projection = global::NHibernate.Criterion.Projections.Property(Generator.GetCriteriaPropertyFor(neededCriteria.SourceValue));
 
             ApplySorting(queryOver.RootCriteria, sortDescriptor, projection);
         }

@@ -7,6 +7,7 @@ using NHibernate.SqlCommand;
 using NHibernate.SqlTypes;
 using NHibernate.Type;
 using System;
+using TelerikMvcGridCustomBindingHelper.NHibernate.Util;
 
 namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
 {
@@ -48,29 +49,30 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
     
     public SqlString ToSqlString(ICriteria criteria, int position, ICriteriaQuery criteriaQuery)
     {
-      return PrivateToSqlString(_sql, criteria, position, criteriaQuery);
+      return PrivateToSqlString(_sql, criteria, position, criteriaQuery, true);
     }
 
     public SqlString ToGroupSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery)
     {
-      // The group clause always uses position 0, because GetColumnAliases ignores the position.
-      return PrivateToSqlString(_groupBy, criteria, 0, criteriaQuery);
+      // The group clause always uses position 0, because GetColumnAliases ignores the position,
+      // and takes no alias.
+      return PrivateToSqlString(_groupBy, criteria, 0, criteriaQuery, false);
     }
 
-    private SqlString PrivateToSqlString(string sql, ICriteria criteria, int position, ICriteriaQuery criteriaQuery)
+    private SqlString PrivateToSqlString(string sql, ICriteria criteria, int position, ICriteriaQuery criteriaQuery, bool withAlias)
     {
       var factory = criteriaQuery.Factory;
       // The cast type comes from the first IType only, so types must hold at least one entry when casting.
       var castType = _ignoreCast ? null : factory.Dialect.GetCastTypeName(GetTypes(criteria, criteriaQuery)[0].SqlTypes(factory)[0]);
       
-      // Placeholders are always taken from _sql, also when the group clause is being built.
+      // Placeholders are taken from the text being built, the select or the group clause.
       // Example: "{Price}*{Qty}" yields the matches Price and Qty.
-      MatchCollection matches = Regex.Matches(_sql, @"\{(.*?)\}");
+      MatchCollection matches = Regex.Matches(sql, @"\{(.*?)\}");
 
       foreach (Match match in matches)
       {
         var property = match.Groups[1].Value;
-        var column = criteriaQuery.GetColumn(criteria, property);
+        var column = criteriaQuery.GetColumn(criteria, Generator.GetCriteriaPropertyFor(property));
         var cast = _ignoreCast ? column : string.Format("cast({0} as {1})", column, castType);
 
         // Replace also substitutes repeated occurrences of the same placeholder.
@@ -79,9 +81,10 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
 
       // The alias comes from the first column alias, so columnAliases must hold at least one
       // entry.
+      var alias = withAlias ? " as " + GetColumnAliases(position, criteria, criteriaQuery)[0] : string.Empty;
       sql = _ignoreCast 
-        ? string.Format("({0}) as {1}", sql, GetColumnAliases(position, criteria, criteriaQuery)[0]) 
-        : string.Format("cast({0} as {1}) as {2}", sql, castType, GetColumnAliases(position, criteria, criteriaQuery)[0]);
+        ? string.Format("({0}){1}", sql, alias) 
+        : string.Format("cast({0} as {1}){2}", sql, castType, alias);
 
       return SqlString.Parse(sql);
     }

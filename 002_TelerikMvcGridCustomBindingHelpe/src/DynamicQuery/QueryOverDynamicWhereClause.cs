@@ -9,6 +9,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
     using TelerikMvcGridCustomBindingHelper.DynamicQuery;
     using TelerikMvcGridCustomBindingHelper.Mapper;
     using TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates;
+    using TelerikMvcGridCustomBindingHelper.NHibernate.Util;
     using TelerikMvcGridCustomBindingHelper.Util;
 
     /// <summary>
@@ -45,7 +46,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                 // expression turned into raw SQL.
                 if (TargetProperty.IsNotNullOrWhiteSpace())
                 {
-                    _propertyProjection = Projections.Property(TargetProperty);
+                    _propertyProjection = Projections.Property(Generator.GetCriteriaPropertyFor(TargetProperty));
                 }
                 else
                 {

@@ -113,9 +113,13 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.ORMIntegration
 
         public void Dispose()
         {
-            // A second call finds _session null and does nothing.
+            // A second call finds _session null and does nothing. A closed session bound to the
+            // current-session context is unbound, so the next access opens a fresh one.
             if (_session != null)
             {
+                var implementor = _sessionFactory as ISessionFactoryImplementor;
+                if (implementor != null && implementor.CurrentSessionContext != null && CurrentSessionContext.HasBind(_sessionFactory) && _sessionFactory.GetCurrentSession() == _session)
+                    CurrentSessionContext.Unbind(_sessionFactory);
                 _session.Close();
                 _session.Dispose();
             }

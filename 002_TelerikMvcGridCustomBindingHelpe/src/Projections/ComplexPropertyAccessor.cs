@@ -139,6 +139,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
                     return null;
 
                 ComplexSetter parentSetter = GetSetterOrNull(type, innerProperties[0]);
+                if (parentSetter == null)
+                    return null;
 
                 ComplexSetter innerSetter = null;
                 for (var i = 1; i < innerProperties.Length; i++)
@@ -148,6 +150,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
                                                    ? parentSetter.Property.PropertyType
                                                    : innerSetter.Property.PropertyType;
                     innerSetter = GetSetterOrNull(complexPropertyType, innerProperties[i]);
+                    if (innerSetter == null)
+                        return null;
                     // The new setter is added at the end of the chain, which keeps the segments in
                     // path order.
                     SetInnerSetter(parentSetter, innerSetter);

@@ -32,12 +32,15 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
             string sqlExpression;
 
             var sExpression = _expression.ToSqlString();
+            // Each aggregate runs on its own clone, so neither a count condition nor a projection
+            // reaches the given query or another aggregate built on it.
+            var criteria = CriteriaTransformer.Clone(_queryOver.RootCriteria);
             // For count, the expression becomes a WHERE condition and matching rows are counted,
             // instead of being the aggregate's argument. BetterSqlProjection adds the alias.
             if (aggregateMethod.Equals("count"))
             {
                 var sqlCriterion = new BetterSqlCriterion(sExpression);
-                _queryOver.RootCriteria.Add(sqlCriterion);
+                criteria.Add(sqlCriterion);
                 sqlExpression = "count(*)";
             }
             else
@@ -49,12 +52,10 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
 
             var aggregateProjection = new BetterSqlProjection(sqlExpression, ResultAlias, _returnType);
 
-            // SetProjection replaces any earlier projection on these criteria, so only the latest
-            // aggregate remains.
-            _queryOver.RootCriteria.SetProjection(aggregateProjection);
+            criteria.SetProjection(aggregateProjection);
 
             // The query runs when the future value is first read, not here.
-            return _queryOver.RootCriteria.FutureValue<TResult>();
+            return criteria.FutureValue<TResult>();
         }
 
         public IFutureValue<object> Count()

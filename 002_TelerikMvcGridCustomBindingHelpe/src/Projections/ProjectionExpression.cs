@@ -51,12 +51,12 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
             foreach (var property in propertyPaths.Where(x => !x.Contains('.')))
                 projectionList.Add(global::NHibernate.Criterion.Projections.Property(_source.RootCriteria.Alias + "." + property), property);
 
-            // Each dotted path adds a sub-criteria for the alias Generator returns, and it is
-            // projected under that alias's SourceValue.
+            // Each dotted path adds a sub-criteria for the alias Generator returns, and it is read
+            // through that criteria and projected under that alias's SourceValue.
             foreach (var alias in propertyPaths.Where(x => x.Contains('.')).Select(Generator.GetCriteriaAliasFor))
             {
                 _source.CreateCriteria(alias);
-                projectionList.Add(global::NHibernate.Criterion.Projections.Property(alias.SourceValue), alias.SourceValue);
+                projectionList.Add(global::NHibernate.Criterion.Projections.Property(Generator.GetCriteriaPropertyFor(alias.SourceValue)), alias.SourceValue);
             }
 
             _source.RootCriteria.SetProjection(projectionList);

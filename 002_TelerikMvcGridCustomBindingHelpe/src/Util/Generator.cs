@@ -29,6 +29,21 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Util
 
             return new Alias(associationPath, newAlias.Replace(".", string.Empty), path, property);
         }
+
+        /// <summary>
+        /// The property path as a criteria reads it once its joins are made: a path through one
+        /// association stays as it is, a nested one goes through the generated alias of its last join.
+        /// Example: "Customer.Address.City" gives "gen_CustomerAddress.City".
+        /// </summary>
+        /// <param name="propertyPath">The property path.</param>
+        public static string GetCriteriaPropertyFor(string propertyPath)
+        {
+            if (propertyPath.Split('.').Length < 3)
+                return propertyPath;
+
+            var alias = GetCriteriaAliasFor(propertyPath);
+            return alias.TheAlias + "." + alias.Property;
+        }
     }
 
     /// <summary>
