@@ -132,20 +132,20 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
             // to that path, then by the alias's own name. Only when all three miss is a new one
             // created, so a repeated alias reuses its join instead of adding a second criteria for
             // the same path.
-            var mycriteria = queryOver.RootCriteria.GetCriteriaByPath(alias.AssociationPath);
-            mycriteria = mycriteria ?? queryOver.RootCriteria.GetCriteriaByAlias(alias.AssociationPath);
-            mycriteria = mycriteria ?? queryOver.RootCriteria.GetCriteriaByAlias(alias.TheAlias);
+            var criteria = queryOver.RootCriteria.GetCriteriaByPath(alias.AssociationPath);
+            criteria = criteria ?? queryOver.RootCriteria.GetCriteriaByAlias(alias.AssociationPath);
+            criteria = criteria ?? queryOver.RootCriteria.GetCriteriaByAlias(alias.TheAlias);
             // A nested path needs the join of its parent path first, and takes the generated alias,
             // because NHibernate reads only the first segment of a property path as an alias.
-            if (mycriteria == null && alias.AssociationPath.Contains('.'))
+            if (criteria == null && alias.AssociationPath.Contains('.'))
             {
                 queryOver.CreateCriteria(Generator.GetCriteriaAliasFor(alias.AssociationPath));
-                mycriteria = queryOver.RootCriteria.CreateCriteria(alias.AssociationPath, alias.TheAlias);
+                criteria = queryOver.RootCriteria.CreateCriteria(alias.AssociationPath, alias.TheAlias);
             }
             // The association path doubles as the alias, which is why the second lookup searches
             // aliases by the path.
-            mycriteria = mycriteria ?? queryOver.RootCriteria.CreateCriteria(alias.AssociationPath, alias.AssociationPath);
-            return mycriteria;
+            criteria = criteria ?? queryOver.RootCriteria.CreateCriteria(alias.AssociationPath, alias.AssociationPath);
+            return criteria;
         }
         /// <summary />
         public static string ToSqlString(this Expression expression, bool isConditionalExpression = false)
@@ -246,13 +246,13 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
                 // becomes 'O''Brien'. A null constant is null. Other constants use their
                 // culture-invariant text, so 2.5 stays 2.5 under any culture.
                 case ExpressionType.Constant:
-                    var const01 = (ConstantExpression)expression;
-                    if (const01.Value == null)
+                    var constant = (ConstantExpression)expression;
+                    if (constant.Value == null)
                         return "null";
-                    if (const01.Type == typeof(string))
-                        return string.Format("'{0}'", const01.Value.ToString().Replace("'", "''"));
+                    if (constant.Type == typeof(string))
+                        return string.Format("'{0}'", constant.Value.ToString().Replace("'", "''"));
                     else
-                        return Convert.ToString(const01.Value, CultureInfo.InvariantCulture);
+                        return Convert.ToString(constant.Value, CultureInfo.InvariantCulture);
 
                 // Only the body is rendered, so the lambda parameter never appears in the output.
                 case ExpressionType.Lambda:

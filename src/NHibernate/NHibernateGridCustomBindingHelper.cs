@@ -323,9 +323,9 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
             /// overload can read Entities, GroupKeyValue and GroupKeyName. They are overwritten on
             /// every call.
             /// </summary>
-            protected internal sealed override object GetValueFromGroup(IEnumerable<TViewModel> viewModelsGroup, IList<TEntity> soruceEntities, object groupKeyValue, string groupKeyName)
+            protected internal sealed override object GetValueFromGroup(IEnumerable<TViewModel> viewModelsGroup, IList<TEntity> sourceEntities, object groupKeyValue, string groupKeyName)
             {
-                Entities = soruceEntities;
+                Entities = sourceEntities;
                 GroupKeyValue = groupKeyValue;
                 GroupKeyName = groupKeyName;
                 return GetValueFromGroup(viewModelsGroup);

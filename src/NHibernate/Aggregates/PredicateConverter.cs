@@ -18,8 +18,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
 
       // Captured variables are evaluated first, so a selector held in a closure field becomes a
       // constant that the visitor can unwrap.
-      Expression exp2 = SubtreeEvaluator.PartialEval(exp);
-      visitor.Visit(exp2);
+      Expression evaluated = SubtreeEvaluator.PartialEval(exp);
+      visitor.Visit(evaluated);
 
       if (visitor.Expression == null)
         throw new NotSupportedException(string.Format("The expression is not supported: {0} ", exp));

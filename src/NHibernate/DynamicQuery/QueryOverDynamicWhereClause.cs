@@ -50,8 +50,8 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                 }
                 else
                 {
-                    var gridLambdaInfo = GridPropertyInfo.CustomExpression;
-                    if (gridLambdaInfo == null)
+                    var customExpression = GridPropertyInfo.CustomExpression;
+                    if (customExpression == null)
                     {
                         // A filter with neither a target property nor a custom expression cannot
                         // be turned into SQL, so it fails here rather than producing an empty
@@ -59,12 +59,12 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                         throw new InvalidOperationException("Target property or expression for filter descriptor could not be found.");
                     }
 
-                    var properties = gridLambdaInfo.ToSqlString(false);
+                    var sql = customExpression.ToSqlString(false);
 
                     // The SQL projection is created with no type, so NHibernate has no declared
                     // column type for it.
                     _propertyProjection = new BetterSqlProjection(
-                        sqlString: properties,
+                        sqlString: sql,
                         alias: "betterSqlProjectionResult",
                         type: null,
                         group: false);
@@ -126,7 +126,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
 
         protected override ICriterion BuildPredicateCaseSensitive(object value)
         {
-            var x = this.PropertyProjection;
+            var projection = this.PropertyProjection;
             // A null value forces an equality operator first, so the switch below only produces IS
             // NULL or IS NOT NULL and never a LIKE or range test against null.
             if (value == null)
@@ -138,36 +138,36 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                 case FilterOperator.IsEqualTo:
                     if (value != null)
                     {
-                        return Restrictions.Eq(x, value);
+                        return Restrictions.Eq(projection, value);
                     }
                     else
                     {
-                        return Restrictions.IsNull(x);
+                        return Restrictions.IsNull(projection);
                     }
                 case FilterOperator.IsNotEqualTo:
                     if (value != null)
                     {
-                        return Restrictions.Not(Restrictions.Eq(x, value));
+                        return Restrictions.Not(Restrictions.Eq(projection, value));
                     }
-                    return Restrictions.IsNotNull(x);
+                    return Restrictions.IsNotNull(projection);
                 case FilterOperator.StartsWith:
                     // Convert.ToString turns non-string values such as numbers into text so they
                     // can be matched with LIKE.
-                    return Restrictions.Like(x, Convert.ToString(value), MatchMode.Start);
+                    return Restrictions.Like(projection, Convert.ToString(value), MatchMode.Start);
                 case FilterOperator.EndsWith:
-                    return Restrictions.Like(x, Convert.ToString(value), MatchMode.End);
+                    return Restrictions.Like(projection, Convert.ToString(value), MatchMode.End);
                 case FilterOperator.Contains:
-                    return Restrictions.Like(x, Convert.ToString(value), MatchMode.Anywhere);
+                    return Restrictions.Like(projection, Convert.ToString(value), MatchMode.Anywhere);
                 case FilterOperator.DoesNotContain:
-                    return Restrictions.Not(Restrictions.Like(x, Convert.ToString(value), MatchMode.Anywhere));
+                    return Restrictions.Not(Restrictions.Like(projection, Convert.ToString(value), MatchMode.Anywhere));
                 case FilterOperator.IsGreaterThan:
-                    return Restrictions.Gt(x, value);
+                    return Restrictions.Gt(projection, value);
                 case FilterOperator.IsGreaterThanOrEqualTo:
-                    return Restrictions.Ge(x, value);
+                    return Restrictions.Ge(projection, value);
                 case FilterOperator.IsLessThan:
-                    return Restrictions.Lt(x, value);
+                    return Restrictions.Lt(projection, value);
                 case FilterOperator.IsLessThanOrEqualTo:
-                    return Restrictions.Le(x, value);
+                    return Restrictions.Le(projection, value);
                 default:
                     throw new NotSupportedException(
                         string.Format(
@@ -177,7 +177,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
 
         protected override ICriterion BuildPredicateCaseInsensitive(string value)
         {
-            var x = this.PropertyProjection;
+            var projection = this.PropertyProjection;
             // As in the case-sensitive path, a null value limits the operator to equals or
             // not-equals.
             if (value == null)
@@ -188,17 +188,17 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
             switch (this.InnerFilterDescriptor.Operator)
             {
                 case FilterOperator.IsEqualTo:
-                    return Restrictions.InsensitiveLike(x, value, MatchMode.Exact);
+                    return Restrictions.InsensitiveLike(projection, value, MatchMode.Exact);
                 case FilterOperator.IsNotEqualTo:
-                    return Restrictions.Not(Restrictions.InsensitiveLike(x, value, MatchMode.Exact));
+                    return Restrictions.Not(Restrictions.InsensitiveLike(projection, value, MatchMode.Exact));
                 case FilterOperator.StartsWith:
-                    return Restrictions.InsensitiveLike(x, value, MatchMode.Start);
+                    return Restrictions.InsensitiveLike(projection, value, MatchMode.Start);
                 case FilterOperator.EndsWith:
-                    return Restrictions.InsensitiveLike(x, value, MatchMode.End);
+                    return Restrictions.InsensitiveLike(projection, value, MatchMode.End);
                 case FilterOperator.Contains:
-                    return Restrictions.InsensitiveLike(x, value, MatchMode.Anywhere);
+                    return Restrictions.InsensitiveLike(projection, value, MatchMode.Anywhere);
                 case FilterOperator.DoesNotContain:
-                    return Restrictions.Not(Restrictions.InsensitiveLike(x, value, MatchMode.Anywhere));
+                    return Restrictions.Not(Restrictions.InsensitiveLike(projection, value, MatchMode.Anywhere));
                 default:
                     throw new NotSupportedException(
                         string.Format(
@@ -249,18 +249,18 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
 
         private ICriterion BuildPredicateThatAcceptNullValues(ICriterion predicate = null, object nullValue = null,  bool useNotEquals = false, bool caseInsensitive = false)
         {
-            var x = this.PropertyProjection;
+            var projection = this.PropertyProjection;
 
             // A null substitute becomes IS NULL, because an equality test against null would not
             // match NULL rows.
-            ICriterion where = nullValue == null ? Restrictions.IsNull(x) : Restrictions.Eq(x, nullValue);
+            ICriterion where = nullValue == null ? Restrictions.IsNull(projection) : Restrictions.Eq(projection, nullValue);
 
             var text = nullValue as string;
             // Blank or whitespace text keeps exact equality, since a case-insensitive LIKE on it
             // would add nothing.
             if (caseInsensitive && !string.IsNullOrWhiteSpace(text))
             {
-                where = Restrictions.InsensitiveLike(x, text, MatchMode.Exact);
+                where = Restrictions.InsensitiveLike(projection, text, MatchMode.Exact);
             }
 
             // Negation is applied after the case-insensitive swap, so it also covers the LIKE

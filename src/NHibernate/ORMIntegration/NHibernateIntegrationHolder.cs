@@ -18,13 +18,13 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.ORMIntegration
             // The configured integration must implement INHibernateIntegration; otherwise the cast
             // yields null and a NHibernateIntegrationException is thrown here rather than a
             // NullReferenceException on the next call.
-            INHibernateIntegration _iNHibernateIntegration = this.ORMIntegration as INHibernateIntegration;
-            Contract.Expect(() => _iNHibernateIntegration).Throw(new NHibernateIntegrationException("Failed to locate or instatiate an NHibernate integration object.")).WhenViolate.IsNotNull();
+            INHibernateIntegration nHibernateIntegration = this.ORMIntegration as INHibernateIntegration;
+            Contract.Expect(() => nHibernateIntegration).Throw(new NHibernateIntegrationException("Failed to locate or instatiate an NHibernate integration object.")).WhenViolate.IsNotNull();
 
             // A null query from the integration is also turned into
             // NHibernateIntegrationException, so callers always receive a usable QueryOver or an
             // exception.
-            NH.IQueryOver<TEntity, TEntity> query = _iNHibernateIntegration.QueryOver<TEntity>();
+            NH.IQueryOver<TEntity, TEntity> query = nHibernateIntegration.QueryOver<TEntity>();
             Contract.Expect(() => query).Throw(new NHibernateIntegrationException("Failed to create a QueryOver object.")).WhenViolate.IsNotNull();
 
             return query;

@@ -70,9 +70,9 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
                     }
                     else
                     {
-                        var s = string.Format("The type {0} can not be assigned to a property of type {1}", value.GetType(),
+                        var message = string.Format("The type {0} can not be assigned to a property of type {1}", value.GetType(),
                                               _property.PropertyType);
-                        throw new PropertyAccessException(ae, s, true, _clazz, _propertyName);
+                        throw new PropertyAccessException(ae, message, true, _clazz, _propertyName);
                     }
                 }
                 catch (Exception e)

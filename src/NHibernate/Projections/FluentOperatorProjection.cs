@@ -67,10 +67,10 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Projections
             {
                 // The precision and scale are fixed here. For decimals this produces
                 // "cast(sum(...) as Decimal(19, 5)) as customAggregateResult".
-                string hardCodedRefactorMe = string.Format("{0}(19, 5)", dbtype.Name);
+                string decimalType = string.Format("{0}(19, 5)", dbtype.Name);
 
 
-                return string.Format("cast({0} as {1}) as {2}", sqlString, hardCodedRefactorMe, ResultAlias);
+                return string.Format("cast({0} as {1}) as {2}", sqlString, decimalType, ResultAlias);
             }
 
             return string.Format("{0} as {1}", sqlString, ResultAlias);
