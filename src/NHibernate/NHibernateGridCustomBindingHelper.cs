@@ -354,8 +354,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate
             {
                 // Compiled again on every call.
                 var compiled = GetExpression().Compile();
-                var query = entities;
-                return compiled.Invoke(query);
+                return compiled.Invoke(entities);
             }
         }
 

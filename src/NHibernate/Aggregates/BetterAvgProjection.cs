@@ -18,8 +18,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
     /// </summary>
     public override IType[] GetTypes(ICriteria criteria, ICriteriaQuery criteriaQuery)
     {
-      var newType = NHibernateUtil.Decimal;
-      return new IType[] { newType };
+      return new IType[] { NHibernateUtil.Decimal };
     }
   }
 }

@@ -18,8 +18,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Aggregates
     /// </summary>
     public override IType[] GetTypes(ICriteria criteria, ICriteriaQuery criteriaQuery)
     {
-      var newType = NHibernateUtil.Int64;
-      return new IType[] { newType };
+      return new IType[] { NHibernateUtil.Int64 };
     }
   }
 }

@@ -217,11 +217,9 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                 foreach (object nullValue in nullSubstitutes.NullValues())
                 {
                     // Convert the null value(s) to match the property type.
-                    object converted;
                     try
                     {
-                        converted = Reflector.ChangeType(nullValue, this.GridPropertyInfo.PropertyType, null);
-                        nullValues.Add(converted);
+                        nullValues.Add(Reflector.ChangeType(nullValue, this.GridPropertyInfo.PropertyType, null));
                     }
                     catch
                     {
@@ -308,7 +306,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
         /// </summary>
         private static ICriterion GetEqualsBooleanSubstitutePredicate(IEnumerable<object> substitutes, IProjection prop)
         {
-            var predicate = substitutes.Select(
+            return substitutes.Select(
                         substitute =>
                         {
                             if (substitute != null)
@@ -320,8 +318,6 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                         }).Aggregate(
                             (ICriterion)null, 
                             (current, expression) => current == null ? expression : Restrictions.Or(current, expression));
-
-            return predicate;
         }
 
         /// <summary>
@@ -330,7 +326,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
         /// </summary>
         private static ICriterion GetNotEqualsBooleanSubstitutePredicate(IEnumerable<object> substitutes, IProjection prop)
         {
-            var predicate = substitutes.Select(
+            return substitutes.Select(
                     substitute =>
                     {
                         if (substitute != null)
@@ -342,8 +338,6 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.DynamicQuery
                     }).Aggregate(
                         (ICriterion)null, 
                         (current, expression) => current == null ? expression : Restrictions.And(current, expression));
-
-            return predicate;
         }
     }
 }

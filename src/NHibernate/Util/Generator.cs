@@ -15,7 +15,7 @@ namespace TelerikMvcGridCustomBindingHelper.NHibernate.Util
         /// <param name="associationPath">The property path.</param>
         public static Alias GetCriteriaAliasFor(string associationPath)
         {
-            ((IContract<string>)Contract.Expect(() => associationPath)).IsNotNull().Meet(s => s.Contains("."));
+            Contract.Expect(() => associationPath).IsNotNull().Meet(s => s.Contains("."));
 
             // associationPath must contain a dot, which the contract above enforces. Without one,
             // LastIndexOf returns -1 and Remove would throw. Example: "Customer.Address.City"
